@@ -30,9 +30,8 @@ namespace SolviVia
                 {
                     DeviceData.buffer = value.Take(BootloaderDeviceData.BootloaderDataSize).ToArray();
                     var rest = value.Skip(BootloaderDeviceData.BootloaderDataSize);
-                    // Reads at offset 4 of the remainder, i.e. bytes 36 to 39 of the input, while
-                    // the getter writes the version at 32; a 36-byte buffer therefore throws here.
-                    DataStructVersionNumber = BitConverter.ToUInt32(rest.ToArray(), 4);
+                    // The version follows the bootloader bytes, where the getter writes it.
+                    DataStructVersionNumber = BitConverter.ToUInt32(rest.ToArray(), 0);
                 }
                 catch
                 {

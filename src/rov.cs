@@ -11,8 +11,6 @@ using System.IO;
 
 using System.Management;
 
-using SolviVia.ControllerInput;
-
 namespace SolviVia
 {
     public class ROV : Protocol_PRO4_IDevice

@@ -16,6 +16,16 @@ namespace SolviVia.Communication
 	/// </summary>
 	public class CSR
 	{
+		/// <summary>
+		/// Register addresses of the vehicle's CSR image.
+		/// </summary>
+		public enum CSR_ADDRESS
+		{
+			CSR_CONTROL_MOTOR1 = 0,
+			CSR_REQUEST_SAVE_PARAMETERS = 0xEE,
+			CSR_REQ_HARDWARE_COMPONENT_VERSIONS = Protocol_PRO4_Packet.ADDR_CONFIG_DATA,
+		}
+
 
 		/// <summary>
 		/// The CSR data buffer that holds all our read/write CSR values

@@ -1,5 +1,4 @@
 using System;
-using SolviVia.MotorMath;
 using System.Xml.Serialization;
 
 

@@ -89,6 +89,20 @@ namespace SolviVia.Communication
         // Extended Length packet
         public const byte LENGTH_EXTENDED = 0xFF;
 
+        public enum kDeviceType
+        {
+            DEVICE_TYPE_BLACK_ROV = DeviceTypes.DEVICE_PRO4_ROV,
+        }
+
+        /// <summary>
+        /// Device-specific request flags; the reply comes back with the same flags.
+        /// </summary>
+        public enum kRequest
+        {
+            REQ_FULL_ATTITUDE_DEPTH_WATER_TEMP = 3,
+            REQ_FULL_ATTITUDE_DEPTH_HEALTH = 4,
+        }
+
         public Protocol_PRO4_Packet_Header header;
         public byte payloadChecksum;                // 1 byte
         private byte[] packetBuffer;
@@ -469,7 +483,7 @@ namespace SolviVia.Communication
                 }
                 else
                 {
-                    psi = 8;
+                    psi = (int)(this.IsResponse ? PROTOCOL_PRO4_RESPONSE_DATA_PAYLOAD_START_INDEX : PROTOCOL_PRO4_REQUEST_DATA_PAYLOAD_START_INDEX);
                     payload_size = this.header.length;
                 }
 
