@@ -1,5 +1,7 @@
 #!/bin/sh
-# Builds the library and its tests, and runs the tests.
+# Builds the library, its tests and the modem-line stand-in, and runs the tests with the
+# stand-in preloaded (serial tests need socat).
 set -e
 cd "$(dirname "$0")"
-dotnet test tests/SolviVia.Tests
+gcc -shared -fPIC -o stubs/modem_lines.so stubs/modem_lines.c -ldl
+LD_PRELOAD="$PWD/stubs/modem_lines.so" dotnet test tests/SolviVia.Tests

@@ -163,14 +163,15 @@ namespace SolviVia.Communication
                 if (thread.ThreadState != System.Threading.ThreadState.Stopped)
                     if (thread.Join(500) == false)
                     {
-                        thread.Abort();
+                        //the loop ends by itself once kill is set
+                        thread.Join();
 #if TRACE
-                        Trace.WriteLine("CommsManager Thread had to be aborted");
+                        Trace.WriteLine("CommsManager Thread had to be waited for");
 #endif
                     }
 
 #if TRACE
-                Trace.WriteLine("CommsManager Thread stopped or aborted.");
+                Trace.WriteLine("CommsManager Thread stopped.");
 #endif
                 lock (deviceListSync)
                 {
