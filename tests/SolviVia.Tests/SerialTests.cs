@@ -173,5 +173,51 @@ namespace SolviVia.Tests
                 WaitFor(() => !Directory.GetFiles("/proc/self/fd").Any(fd => new FileInfo(fd).LinkTarget == pty), "the port to close");
             }
         }
+
+        [Fact]
+        public void AutoDetectionFindsTheVehicle()
+        {
+            using (Pair pair = new Pair(68, false))
+            {
+                ROV rov = new ROV();
+                CommsManager comms = new CommsManager();
+                comms.AttachDevice(rov);
+                comms.Start("AUTO");
+                Thread.Sleep(1200);
+                Assert.Null(comms.Stop());
+
+                Vehicle vehicle = new Vehicle();
+                vehicle.Serve(pair.Port + ".far");
+                comms.Start("AUTO");
+                WaitFor(() => !rov.InitMode, "init");
+                Assert.Equal(vehicle.Description.DeviceData.SN, rov.SN);
+                Assert.Equal(pair.Port, comms.Stop());
+            }
+        }
+
+        [Fact]
+        public void PlugAndUnplugAreReported()
+        {
+            int connected = 0, disconnected = 0, either = 0;
+            Action onConnected = () => connected++, onDisconnected = () => disconnected++, onEither = () => either++;
+            USBDeviceDetect.DeviceConnected += onConnected;
+            USBDeviceDetect.DeviceDisconnected += onDisconnected;
+            USBDeviceDetect.DeviceConnectedOrDisconnected += onEither;
+            USBDeviceDetect.Start();
+            try
+            {
+                using (new Pair(69, false))
+                    WaitFor(() => connected == 1 && either == 1, "the plug");
+                WaitFor(() => disconnected == 1 && either == 2, "the unplug");
+                Assert.Equal(1, connected);
+            }
+            finally
+            {
+                USBDeviceDetect.Stop();
+                USBDeviceDetect.DeviceConnected -= onConnected;
+                USBDeviceDetect.DeviceDisconnected -= onDisconnected;
+                USBDeviceDetect.DeviceConnectedOrDisconnected -= onEither;
+            }
+        }
     }
 }

@@ -24,9 +24,12 @@ namespace SolviVia.Tests
         internal static void UseOwnSettingsFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "solvivia-tests-" + Environment.ProcessId);
-            Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(folder, "share"));
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(folder, true);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            {
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
+            };
         }
 
         static DeviceDescriptionPRO4 Description()
