@@ -148,7 +148,7 @@ namespace SolviVia.Communication
         }
 
         /// <summary>
-        /// This is how the thread is stopped... forceably
+        /// This is how the thread is stopped: kill is set and the loop is waited for
         /// </summary>
         public string Stop()
         {
