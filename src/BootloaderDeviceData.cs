@@ -4,8 +4,8 @@ using System.Linq;
 namespace SolviVia
 {
 	/// <summary>
-	/// Packs to a fixed 32-byte block: version at 0, type at 2, ASCII serial from 4, a 4-byte
-	/// marker at 28.
+	/// Packs to a fixed 32-byte block: version at 0, type at 2, ASCII serial from 4, the valid
+	/// application data flag at 20, a 4-byte marker at 28.
 	/// </summary>
 	[Serializable]
     [System.Xml.Serialization.XmlRootAttribute("BootloaderDeviceData")]
@@ -32,14 +32,16 @@ namespace SolviVia
 				System.Array.Copy(BitConverter.GetBytes(DeviceType), 0, buf, i, 2);
 				i += 2;
 
-				byte[] sn_buf = System.Text.Encoding.ASCII.GetBytes(SN);
-				// Caps the serial at 24 bytes so it never overruns the marker at offset 28; a
+				byte[] sn_buf = System.Text.Encoding.ASCII.GetBytes(SN ?? "");
+				// Caps the serial at 16 bytes so it never overruns the flag at offset 20; a
 				// longer serial is cut silently.
-				int snLength = Math.Min(sn_buf.Length, BootloaderDataSize - i - 4);
+				int snLength = Math.Min(sn_buf.Length, MaxSerialNumberSize);
 				System.Array.Copy(sn_buf, 0, buf, i, snLength);
+				i += MaxSerialNumberSize;
+				System.Array.Copy(BitConverter.GetBytes(ValidAppDataFlag), 0, buf, i, 4);
 
-				// Jumps past any unused serial bytes, which stay zero, so the marker always sits
-				// in the last four bytes.
+				// Jumps past the unused bytes, which stay zero, so the marker always sits in the
+				// last four bytes.
 				i = BootloaderDataSize - 4;
 				byte[] signature = new byte[] { 0x60, 0x0D, 0xF0, 0x0D };
 				System.Array.Copy(signature, 0, buf, i, signature.Length);
@@ -55,8 +57,7 @@ namespace SolviVia
 					// Reads at most 16 serial bytes and strips the zero padding written by the
 					// getter.
 					SN = System.Text.Encoding.ASCII.GetString(value.Skip(4).Take(MaxSerialNumberSize).ToArray()).Trim('\0');
-					// Reads offset 20, which the getter fills with serial bytes rather than a flag
-					// value.
+					// The flag follows the 16 serial bytes, where the getter writes it.
 					ValidAppDataFlag = BitConverter.ToUInt32(value, 20);
 				}
 				catch

@@ -212,17 +212,17 @@ namespace SolviVia
         }
         public void Control_Focus_Add(double val)
         {
-            // The limit is checked before adding, so a step can overshoot it: Focus 95 plus 10
-            // becomes 105. Fractions are truncated, so 0.5 changes nothing.
+            // A step stops at the limit: Focus 95 plus 10 becomes 100. Fractions are truncated,
+            // so 0.5 changes nothing.
             if (val > 0)
             {
                 if (Focus < Focus_Limit[1])
-                    Focus += (int)val;
+                    Focus = Math.Min(Focus + (int)val, Focus_Limit[1]);
             }
             else if (val < 0)
             {
                 if (Focus > Focus_Limit[0])
-                    Focus += (int)val;
+                    Focus = Math.Max(Focus + (int)val, Focus_Limit[0]);
             }
         }
         public void Control_Tilt(double val)
@@ -232,19 +232,19 @@ namespace SolviVia
                 Tilt = (int)val;
         }
         /// <summary>
-        /// Same overshoot rule as focus: Tilt 79 plus 5 becomes 84.
+        /// Same limit rule as focus: Tilt 79 plus 5 becomes 80.
         /// </summary>
         public void Control_Tilt_Add(double val)
         {
             if (val > 0)
             {
                 if (Tilt < Tilt_Limit[1])
-                    Tilt += (int)val;
+                    Tilt = Math.Min(Tilt + (int)val, Tilt_Limit[1]);
             }
             else if (val < 0)
             {
                 if (Tilt > Tilt_Limit[0])
-                    Tilt += (int)val;
+                    Tilt = Math.Max(Tilt + (int)val, Tilt_Limit[0]);
             }
         }
 

@@ -33,7 +33,7 @@ namespace SolviVia
         /// </summary>
         public void SaveFile(string filename, T Data, Type[] AdditionalTypes)
         {                        
-            StreamWriter writer = new StreamWriter(StandardDirectory + filename);
+            using StreamWriter writer = new StreamWriter(StandardDirectory + filename);
             XmlSerializer serializer;
             if (AdditionalTypes != null)
                 serializer = new XmlSerializer(typeof(T), AdditionalTypes);

@@ -39,8 +39,8 @@ namespace SolviVia
 				i += 4;
 				for (int r = 0; r < Revision.Length; r++)
 				{
-					// Throws when an entry is still null, as it is after construction.
-					byte[] rev_buf = System.Text.Encoding.ASCII.GetBytes(Revision[r]);
+					// An entry still null, as after construction, packs as zeros.
+					byte[] rev_buf = System.Text.Encoding.ASCII.GetBytes(Revision[r] ?? "");
 					// Longer revision strings are cut to 32 bytes; shorter ones stay zero-padded.
 					int revLength = Math.Min(rev_buf.Length, REVISION_FIELD_LENGTH);
 					System.Array.Copy(rev_buf, 0, buf, i, revLength);
@@ -79,18 +79,18 @@ namespace SolviVia
 		{
 			DeviceDescriptionPRO4 clone = new DeviceDescriptionPRO4();
             clone.DataStructVersionNumber = DataStructVersionNumber;
-			// Every copied string must be non-null or Clone throws.
-			clone.firmware = (string)firmware.Clone();
-			clone.ModelShortID = (string)ModelShortID.Clone();
-			clone.ModelID = (string)ModelID.Clone();
-			clone.bootloader = (string)bootloader.Clone(); 
-			clone.BurnCmd = (string)BurnCmd.Clone();
+			// A string never set stays null in the copy.
+			clone.firmware = (string)firmware?.Clone();
+			clone.ModelShortID = (string)ModelShortID?.Clone();
+			clone.ModelID = (string)ModelID?.Clone();
+			clone.bootloader = (string)bootloader?.Clone(); 
+			clone.BurnCmd = (string)BurnCmd?.Clone();
 			clone.Revision = new string[Revision.Length];
 			for (int r = 0; r < Revision.Length; ++r)
-				clone.Revision[r] = (string)Revision[r].Clone();
+				clone.Revision[r] = (string)Revision[r]?.Clone();
 			clone.DeviceData.BootloaderVersion = DeviceData.BootloaderVersion;
 			clone.DeviceData.DeviceType = DeviceData.DeviceType;
-			clone.DeviceData.SN = (string)DeviceData.SN.Clone();
+			clone.DeviceData.SN = (string)DeviceData.SN?.Clone();
 			clone.DeviceData.ValidAppDataFlag = DeviceData.ValidAppDataFlag;
 
 			return clone;

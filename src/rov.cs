@@ -308,8 +308,8 @@ namespace SolviVia
             csr.CSR_SetData(ref stream_offset, (short)(powerManager.PowerAvailable_MaxThrust_clamp * 1000));
             csr.CSR_SetData(ref stream_offset, (short)(powerManager.PowerAvailable_MaxThrust_increment * 1000));
             // A single byte holds 0 to 255, so fractions above 2.55 wrap after the scale of 100.
-            csr.CSR_SetData(ref stream_offset, (byte)(powerManager.Absolute_Power_min * 100));
-            csr.CSR_SetData(ref stream_offset, (byte)(powerManager.Absolute_Power_max * 100));
+            csr.CSR_SetData(ref stream_offset, (byte)Math.Round(powerManager.Absolute_Power_min * 100));
+            csr.CSR_SetData(ref stream_offset, (byte)Math.Round(powerManager.Absolute_Power_max * 100));
 
             // The save code is written only while a save is requested, and 0xEE is where
             // BuildSaveParametersCommand reads its two bytes.
@@ -591,8 +591,7 @@ namespace SolviVia
 
         public void ParseHardwareConfigData(byte[] rawData)
         {
-            // The first byte of the config reply is dropped before it is stored.
-            hardwareConfig.Buffer = rawData.Skip(1).ToArray();
+            hardwareConfig.Buffer = rawData;
             SetHardwareComponentVersionString();
         }
 
@@ -607,11 +606,12 @@ namespace SolviVia
                 csr.CSR_SetData(addr, payload);
             }
 
-            // The countdown reaches zero only after INIT_COMMANDS_USED + 1 replies, and then every
-            // later reply calls InitDone again.
+            // The countdown reaches zero only after INIT_COMMANDS_USED + 1 replies; InitDone then
+            // runs once, while init is still on.
             if (initCommandsToSend == 0)
             {
-                InitDone();
+                if (InitMode)
+                    InitDone();
             }
             else
             {
@@ -820,8 +820,9 @@ namespace SolviVia
 
         public static void Stop()
         {
-            w.Stop();
-            w.Dispose();
+            // w stays null when Start could not create the watcher.
+            w?.Stop();
+            w?.Dispose();
 
         }
 

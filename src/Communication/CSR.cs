@@ -104,10 +104,7 @@ namespace SolviVia.Communication
 		/// <param name="val">Byte value to write to the CSRs</param>
 		public void CSR_SetData(ref UInt32 addr, byte val)
 		{
-			// The byte is widened to Int16, so two bytes are written but addr advances by one. The
-			// zero upper byte at addr+1 is overwritten by the next field. Writing 0x12 at 0 sets
-			// bytes 0 and 1 to 0x12, 0x00.
-			CSR_SetData(addr, BitConverter.GetBytes((Int16)val));
+			CSR_SetData(addr, new byte[] { val });
 			addr += 1;
 		}
 

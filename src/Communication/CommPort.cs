@@ -60,7 +60,8 @@ namespace SolviVia.Communication
                 port.WriteTimeout = 500;
                 port.ReadTimeout = 500;
                 // With eventDriven false no handler is attached, and data is only taken by polling
-                // RxCount and RxData.
+                // RxCount and RxData. A handler from an earlier Open is taken off first.
+                port.DataReceived -= new SerialDataReceivedEventHandler(port_SerialDataReceived);
                 if (eventDriven)
                     port.DataReceived += new SerialDataReceivedEventHandler(port_SerialDataReceived);
                 port.Open();
@@ -136,8 +137,8 @@ namespace SolviVia.Communication
 
         /// <summary>
         /// Runs two passes. The first takes driver-reported devices that name a COM port, and the
-        /// second takes raw port names not already covered. A candidate is kept only if Check can
-        /// open it, so ports held by another program are left out.
+        /// second takes raw port names not already covered. With withOpenableCheck, a candidate is
+        /// kept only if Check can open it, so ports held by another program are left out.
         /// </summary>
         public static List<CommPortName> EnumeratePorts(bool withOpenableCheck)
         {
@@ -162,7 +163,7 @@ namespace SolviVia.Communication
                     Match m = Regex.Match(p.FriendlyName, "COM[0-9]*");
                     p.SimpleName = p.FriendlyName.Substring(m.Index, m.Length);
                     Trace.WriteLine("CommPort Enumerate check " + p.SimpleName);
-                    if (Check(p.SimpleName))
+                    if (!withOpenableCheck || Check(p.SimpleName))
                     {
                         result.Add(p);
                     }
@@ -183,7 +184,7 @@ namespace SolviVia.Communication
                     bool found = false;
                     foreach (CommPortName p in result)
                     {
-                        if (p.FriendlyName.Contains(n))
+                        if (p.SimpleName == n)
                         {
                             found = true;
                         }
@@ -191,7 +192,7 @@ namespace SolviVia.Communication
                     if (!found)
                     {
                         Trace.WriteLine("CommPort Enumerate check " + n);
-                        if (Check(n))
+                        if (!withOpenableCheck || Check(n))
                         {
                             CommPortName p = new CommPortName();
                             p.SimpleName = n;
@@ -300,7 +301,7 @@ namespace SolviVia.Communication
                     buffer = new byte[length];
                     try
                     {
-                        port.Read(buffer, 0, length);
+                        Array.Resize(ref buffer, port.Read(buffer, 0, length));
                     }
                     catch
                     {
@@ -338,7 +339,7 @@ namespace SolviVia.Communication
                 byte[] buffer = new byte[numBytes];
                 try
                 {
-                    port.Read(buffer, 0, numBytes);
+                    Array.Resize(ref buffer, port.Read(buffer, 0, numBytes));
                 }
                 catch
                 {

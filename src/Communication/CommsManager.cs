@@ -136,7 +136,15 @@ namespace SolviVia.Communication
 
             if(CommPortName == null) CommPortName = "AUTO";
             if (CommPortName.ToUpper() != "AUTO")
+            {
                 ActivePort.Open(CommPortName);
+
+                //the loop polls the devices at once: DO NOT ALLOW attaching devices...
+                lock (deviceListSync)
+                {
+                    deviceListIsLocked = true;
+                }
+            }
             
             thread = new Thread(CommsLoop);
 

@@ -165,10 +165,10 @@ namespace SolviVia.Communication
          // pro4 cos = -pro3 sin
          double pro3 = heading - 90;
          // The 90 degree shift puts sin(heading) in the cos field and -cos(heading) in the sin
-         // field, scaled by 32768 and sent big-endian. Heading 0 gives a sin field of 0x8000 and a
-         // cos field of 0.
-         short cos = (short)( 32768 * Math.Cos( ( Math.PI / 180 ) * pro3 ) );
-         short sin = (short)( 32768 * Math.Sin( ( Math.PI / 180 ) * pro3 ) );
+         // field, scaled by 32768, kept within a short and sent big-endian. Heading 0 gives a sin
+         // field of 0x8000 and a cos field of 0; heading 180 a sin field of 0x7FFF.
+         short cos = (short)Math.Min( short.MaxValue, 32768 * Math.Cos( ( Math.PI / 180 ) * pro3 ) );
+         short sin = (short)Math.Min( short.MaxValue, 32768 * Math.Sin( ( Math.PI / 180 ) * pro3 ) );
          buf[ 2 ] = (byte)( ( sin >>  8 ) & 0xff );
          buf[ 3 ] = (byte)( ( sin >>  0 ) & 0xff );
          buf[ 4 ] = (byte)( ( cos >>  8 ) & 0xff );

@@ -19,10 +19,9 @@ namespace SolviVia.Communication
     public class Protocol_PRO4_InterfaceAdapter : Protocol_PRO4_IDevice
     {
         /// <summary>
-        /// Used as flags when MaxRxCount is 0. The high bit is clear, so the request reads as
-        /// device specific.
+        /// Used as flags when MaxRxCount is 0: a standard response of the maximum length.
         /// </summary>
-        public const byte REPLY_SEND_MAX_AVAILABLE_FLAG = 0x7F;
+        public const byte REPLY_SEND_MAX_AVAILABLE_FLAG = Protocol_PRO4_Packet.RESPONSE_TYPE_FLAG | Protocol_PRO4_Packet.RESPONSE_LENGTH_MAX;
 
         // IO
         private Queue<Byte> Input;

@@ -38,7 +38,7 @@ namespace SolviVia.Communication
         /// type.
         /// </summary>
         public const uint PROTOCOL_PRO4_RESPONSE_DATA_PAYLOAD_START_INDEX = (PROTOCOL_PRO4_HEADER_SIZE + 1);
-        public const uint PROTOCOL_PRO4_EXTENDED_LENGTH_RESPONSE_DATA_PAYLOAD_START_INDEX = 10;
+        public const uint PROTOCOL_PRO4_EXTENDED_LENGTH_RESPONSE_DATA_PAYLOAD_START_INDEX = (PROTOCOL_PRO4_EXTENDED_LENGTH_HEADER_SIZE + 1);
 
         public const uint SYNC_REQUEST = 0xFAAF;
         public const byte SYNC_REQUEST_1 = 0xFA;
@@ -413,7 +413,7 @@ namespace SolviVia.Communication
             get
             {
                 if (IsExtendedLength)
-                    return this.packetBuffer[9];
+                    return this.packetBuffer[10];
                 else
                     return this.packetBuffer[7];
             }
@@ -478,7 +478,7 @@ namespace SolviVia.Communication
 
                 if (IsExtendedLength)
                 {
-                    psi = 10;
+                    psi = (int)(this.IsResponse ? PROTOCOL_PRO4_EXTENDED_LENGTH_RESPONSE_DATA_PAYLOAD_START_INDEX : PROTOCOL_PRO4_EXTENDED_LENGTH_HEADER_SIZE);
                     payload_size = this.header.extended_length;
                 }
                 else
@@ -488,8 +488,8 @@ namespace SolviVia.Communication
                 }
 
                 // Responses drop the device type byte, so a response with length 5 yields 4 bytes
-                // from offset 8. With a length of 0, Take(-1) yields an empty array. Take also
-                // stops at the buffer end instead of throwing.
+                // from offset 8 (from offset 11 in an extended frame). With a length of 0, Take(-1)
+                // yields an empty array. Take also stops at the buffer end instead of throwing.
                 if (this.IsResponse)
                     return this.packetBuffer.Skip(psi).Take(payload_size - 1).ToArray();
                 else
@@ -728,7 +728,8 @@ namespace SolviVia.Communication
                                 if (c == packet.header.extended_length_checksum)
                                 {
                                     index = 0;
-                                    parse_state = Parser_State.PRO4_PAYLOAD;
+                                    // A zero length goes straight to the trailing checksum.
+                                    parse_state = packet.header.extended_length > 0 ? Parser_State.PRO4_PAYLOAD : Parser_State.PRO4_XSUM;
                                     // Cleared so that the trailing checksum covers only payload
                                     // bytes and not the extended length bytes.
                                     checksum = 0;
@@ -746,11 +747,14 @@ namespace SolviVia.Communication
 
                     // Handle Extended Length Payloads
                     case Parser_State.PRO4_PAYLOAD:
+                        // A frame the filter rejects is still counted to its end, so the parser
+                        // resyncs after it.
                         if (this.Accept_ID(this.packet.header.id, this.packet.IsResponse))
                         {
-                            this.packet.SetData(c, index++);
-                            this.checksum ^= c;
+                            this.packet.SetData(c, index);
                         }
+                        index++;
+                        this.checksum ^= c;
 
                         int payloadLength;
                         // A non-zero extended_length marks an extended frame. Regular frames have

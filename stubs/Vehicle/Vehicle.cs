@@ -143,11 +143,10 @@ namespace SolviVia.Stubs
         }
 
         // The description is longer than a plain frame holds: one extended-length frame carries
-        // the device type, the description and one byte that Protocol_PRO4_Packet.payload leaves
-        // off, as it does for the device type byte of a plain response.
+        // the device type and the description.
         void SendDescription(byte flags, byte address)
         {
-            byte[] data = new byte[] { (byte)DeviceTypes.DEVICE_PRO4_ROV }.Concat(Description.Buffer).Concat(new byte[1]).ToArray();
+            byte[] data = new byte[] { (byte)DeviceTypes.DEVICE_PRO4_ROV }.Concat(Description.Buffer).ToArray();
             byte low = (byte)data.Length, high = (byte)(data.Length >> 8);
             byte[] header = { Protocol_PRO4_Packet.SYNC_RESPONSE_1, Protocol_PRO4_Packet.SYNC_RESPONSE_2, ROV_ID, flags, address, Protocol_PRO4_Packet.LENGTH_EXTENDED };
             byte[] frame = header.Concat(new byte[] { header.Aggregate((x, b) => (byte)(x ^ b)), low, high, (byte)(low ^ high) })

@@ -81,7 +81,7 @@ namespace SolviVia.Tests
 
             Protocol_PRO4_Packet p = adapter.NextPacketToSend;
             Assert.Equal(Protocol_PRO4_Packet.ADDR_CUSTOM_COMMAND, p.header.address);
-            Assert.Equal(0x7F, p.header.flags);
+            Assert.Equal(0xFF, p.header.flags);
             Assert.Equal(new byte[] { 1, 2, 3 }, p.payload);
 
             Assert.False(adapter.HandleResponse_DeviceSpecific(0, new byte[] { 9, 8 }));
@@ -109,6 +109,11 @@ namespace SolviVia.Tests
             byte[] reply = tether.Read;
             Assert.Equal(new byte[] { 0x80, (byte)'I', 0x80, 0x00, 0, 0, 0, 0, 0x00, 0x0C, 0, 0 }, reply.Take(12));
             Assert.Equal(0, reply.Sum(b => b) % 256);
+
+            // heading 180 sends the largest sin field, not the one of heading 0
+            rov.navigation.Yaw = 180;
+            tether.Port_ReceivedData(null, new CommPort.DataReceivedArgs(new byte[] { 0x01, 0x00 }));
+            Assert.Equal(new byte[] { 0x7F, 0xFF }, tether.Read.Skip(2).Take(2));
         }
     }
 }

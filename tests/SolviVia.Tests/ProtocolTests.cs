@@ -7,6 +7,24 @@ namespace SolviVia.Tests
 {
     public class ProtocolTests
     {
+        class NodeTwoParser : Protocol_PRO4_Parser
+        {
+            protected override bool Accept_ID(byte device_id, bool isResponse)
+            {
+                return device_id == 2;
+            }
+        }
+
+        static byte[] ExtendedResponse(byte[] data)
+        {
+            var frame = new List<byte> { 0xFD, 0xDF, 1, 0x80, 247, 0xFF };
+            frame.Add((byte)(0xFD ^ 0xDF ^ 1 ^ 0x80 ^ 247 ^ 0xFF));
+            frame.AddRange(new byte[] { (byte)data.Length, (byte)(data.Length >> 8), (byte)(data.Length ^ (data.Length >> 8)) });
+            frame.AddRange(data);
+            frame.Add(data.Aggregate((byte)0, (x, b) => (byte)(x ^ b)));
+            return frame.ToArray();
+        }
+
         static List<Protocol_PRO4_Packet> Parse(params byte[][] buffers)
         {
             var received = new List<Protocol_PRO4_Packet>();
@@ -42,19 +60,17 @@ namespace SolviVia.Tests
         [Fact]
         public void ExtendedLengthFrameIsParsed()
         {
-            byte[] data = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
-            var frame = new List<byte> { 0xFD, 0xDF, 1, 0x80, 247, 0xFF };
-            frame.Add((byte)(0xFD ^ 0xDF ^ 1 ^ 0x80 ^ 247 ^ 0xFF));
-            frame.AddRange(new byte[] { 300 & 0xFF, 300 >> 8, (300 & 0xFF) ^ (300 >> 8) });
-            frame.AddRange(data);
-            frame.Add(data.Aggregate((byte)0, (x, b) => (byte)(x ^ b)));
+            // the device type, then 299 bytes of payload
+            byte[] data = Enumerable.Range(0, 300).Select(i => (byte)(i + 7)).ToArray();
 
-            var received = Parse(frame.ToArray());
+            var received = Parse(ExtendedResponse(data), ExtendedResponse(new byte[0]));
 
-            Assert.Single(received);
+            Assert.Equal(2, received.Count);
             Assert.True(received[0].IsExtendedLength);
             Assert.Equal(300, received[0].header.extended_length);
-            Assert.Equal(data.Take(299), received[0].payload);
+            Assert.Equal(7, received[0].DeviceType);
+            Assert.Equal(data.Skip(1), received[0].payload);
+            Assert.Empty(received[1].payload);
         }
 
         [Fact]
@@ -68,6 +84,13 @@ namespace SolviVia.Tests
 
             Assert.Single(received);
             Assert.Equal(2, received[0].header.id);
+
+            // a frame that the id filter turns away is passed over, and the next one is raised
+            var filtered = new List<Protocol_PRO4_Packet>();
+            var parser = new NodeTwoParser();
+            parser.PacketRx += (s, e) => filtered.Add(e.packet);
+            parser.parse(Protocol_PRO4_Packet.Build_Response(1, 3, 0, 1, new byte[] { 10, 20 }).PacketBuffer.Concat(good).ToArray());
+            Assert.Equal(2, Assert.Single(filtered).header.id);
         }
     }
 }

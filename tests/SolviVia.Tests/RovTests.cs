@@ -49,6 +49,12 @@ namespace SolviVia.Tests
 
             Assert.Equal(new short[] { 50, -50, 60 },
                 Enumerable.Range(0, 3).Select(i => BitConverter.ToInt16(rov.NextPacketToSend.payload, 2 * i)));
+
+            // a byte register writes one byte, also at the last address
+            CSR csr = new CSR();
+            uint address = 239;
+            csr.CSR_SetData(ref address, (byte)7);
+            Assert.Equal(new byte[] { 7 }, csr.CSR_GetDataCopy(239, 1));
         }
 
         [Fact]
@@ -87,7 +93,7 @@ namespace SolviVia.Tests
                 if (reply < ROV.INIT_COMMANDS_USED / 2)
                 {
                     Assert.Equal(Protocol_PRO4_Packet.ADDR_CONFIG_DATA, p.header.address);
-                    rov.HandleResponse_CSR(p.header.address, new byte[] { 1 }.Concat(description.Buffer).ToArray());
+                    rov.HandleResponse_CSR(p.header.address, description.Buffer);
                 }
                 else
                 {
@@ -102,6 +108,12 @@ namespace SolviVia.Tests
             Assert.Equal("SN-0042", rov.SN);
             Assert.Equal("rev0\nrev1\nrev2\nrev3\nrev4\nrev5\nrev6\nrev7", rov.HardwareComponentVersionString);
             Assert.Equal((1200 - 1013) * 0.009806652048217348, rov.navigation.Depth, 6);
+
+            // later register replies, as in engine room mode, keep that zero
+            rov.EngineRoomMode = true;
+            rov.HandleResponse_CSR(102, BitConverter.GetBytes((ushort)1090));
+            rov.HandleResponse_CSR(102, BitConverter.GetBytes((ushort)1090));
+            Assert.Equal((1090 - 1013) * 0.009806652048217348, rov.navigation.Depth, 6);
         }
 
         [Fact]

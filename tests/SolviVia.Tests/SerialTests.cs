@@ -103,6 +103,7 @@ namespace SolviVia.Tests
                 comms.AttachDevice(served);
                 comms.AttachDevice(absent);
                 comms.Start(pair.Port);
+                Assert.Throws<InvalidOperationException>(() => comms.AttachDevice(new PAM_AccessoryModule { NetworkID = 5 }));
 
                 WaitFor(() => absent.ConsecutiveMissedResponseCount >= 3 && served.EventCount >= 3, "misses and replies");
                 comms.Stop();
@@ -110,6 +111,25 @@ namespace SolviVia.Tests
                 Assert.Equal(0ul, served.ConsecutiveMissedResponseCount);
                 Assert.Equal(3.0, served.Analog, 6);
                 Assert.Equal(0, absent.EventCount);
+            }
+        }
+
+        [Fact]
+        public void PortReopenedPolledLeavesDataToPoll()
+        {
+            using (Pair pair = new Pair(70, false))
+            using (FileStream farEnd = pair.FarEnd())
+            {
+                CommPort port = new CommPort();
+                Assert.True(port.Open(pair.Port));
+                Assert.True(port.OpenPolled(pair.Port));
+
+                farEnd.Write(new byte[] { 1, 2, 3 });
+                // time enough for an event handler left from the first Open to take them
+                Thread.Sleep(500);
+                WaitFor(() => port.RxCount == 3, "the bytes");
+                Assert.Equal(new byte[] { 1, 2, 3 }, port.RxData);
+                port.Close();
             }
         }
 

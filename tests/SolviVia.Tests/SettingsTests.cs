@@ -37,6 +37,7 @@ namespace SolviVia.Tests
             var d = new DeviceDescriptionPRO4 { DataStructVersionNumber = 1, firmware = "fw", ModelShortID = "m", ModelID = "model", bootloader = "bl", BurnCmd = "burn" };
             d.DeviceData.SN = "SN-7";
             d.DeviceData.DeviceType = 1;
+            d.DeviceData.ValidAppDataFlag = 5;
             for (int r = 0; r < d.Revision.Length; r++)
                 d.Revision[r] = "rev " + r;
             return d;
@@ -97,11 +98,16 @@ namespace SolviVia.Tests
             var copy = new DeviceDescriptionPRO4 { Buffer = original.Buffer };
             Assert.Equal(292, original.Buffer.Length);
             Assert.Equal("SN-7", copy.DeviceData.SN);
+            Assert.Equal(5u, copy.DeviceData.ValidAppDataFlag);
             Assert.Equal(1u, copy.DataStructVersionNumber);
             Assert.Equal(original.Revision, copy.Revision);
 
             var clone = (DeviceDescriptionPRO4)original.Clone();
             Assert.Equal(original.Buffer, clone.Buffer);
+
+            // a description with nothing set yet packs and clones too
+            var empty = new DeviceDescriptionPRO4();
+            Assert.Equal(empty.Buffer, ((DeviceDescriptionPRO4)empty.Clone()).Buffer);
 
             var pam = new DeviceDescriptionPAM { DataStructVersionNumber = 2 };
             pam.DeviceData.SN = "PAM-1";
