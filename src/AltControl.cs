@@ -43,7 +43,7 @@ public class PID
    /// <summary>
    /// Indexed by PID_param, so the enum order P, I, D, Limit fixes the slot of each value.
    /// </summary>
-   double[] paramerters;
+   double[] parameters;
    /// <summary>
    /// Has three slots only, so indexing it with Limit would go out of range.
    /// </summary>
@@ -58,8 +58,8 @@ public class PID
 
    public double P
       {
-      get { return paramerters[ (int)PID_param.P ]; }
-      set { paramerters[ (int)PID_param.P ] = value;  }
+      get { return parameters[ (int)PID_param.P ]; }
+      set { parameters[ (int)PID_param.P ] = value;  }
       }
    public double P_error
       {
@@ -68,8 +68,8 @@ public class PID
       }
    public double I
       {
-      get { return paramerters[ (int)PID_param.I ]; }
-      set { paramerters[ (int)PID_param.I ] = value; }
+      get { return parameters[ (int)PID_param.I ]; }
+      set { parameters[ (int)PID_param.I ] = value; }
       }
    public double I_error
       {
@@ -78,8 +78,8 @@ public class PID
       }
    public double D
       {
-      get { return paramerters[ (int)PID_param.D ]; }
-      set { paramerters[ (int)PID_param.D ] = value; }
+      get { return parameters[ (int)PID_param.D ]; }
+      set { parameters[ (int)PID_param.D ] = value; }
       }
    public double D_error
       {
@@ -92,13 +92,13 @@ public class PID
    /// </summary>
    public double K
       {
-      get { return paramerters[ (int)PID_param.Limit ]; }
-      set { paramerters[ (int)PID_param.Limit ] = value; }
+      get { return parameters[ (int)PID_param.Limit ]; }
+      set { parameters[ (int)PID_param.Limit ] = value; }
       }
 
    public PID()
       {
-      paramerters = new double[ 4 ];   // PID and OutputLimit
+      parameters = new double[ 4 ];   // PID and OutputLimit
       errorTerms = new double[ 3 ];    // PID
       }
    }

@@ -113,8 +113,8 @@ namespace SolviVia
         /// </summary>
         public void SaveQuickCommands(string fname)
         {
-            ConfigurationFile<List<QuickCommand>> motEx = new ConfigurationFile<List<QuickCommand>>();
-            motEx.SaveFile(fname, QuickCommands, new Type[] { typeof(QuickCommand) });
+            ConfigurationFile<List<QuickCommand>> configFile = new ConfigurationFile<List<QuickCommand>>();
+            configFile.SaveFile(fname, QuickCommands, new Type[] { typeof(QuickCommand) });
         }
         /// <summary>
         /// Save to default name used by configurator.
@@ -131,12 +131,12 @@ namespace SolviVia
         /// </summary>
         public bool LoadQuickCommands(string fname)
         {
-            ConfigurationFile<List<QuickCommand>> motEx = new ConfigurationFile<List<QuickCommand>>();
+            ConfigurationFile<List<QuickCommand>> configFile = new ConfigurationFile<List<QuickCommand>>();
 
             // On failure QuickCommands keeps whatever it held before.
-            if (motEx.Load(fname, new Type[] { typeof(QuickCommand) }))
+            if (configFile.Load(fname, new Type[] { typeof(QuickCommand) }))
             {
-                QuickCommands = motEx.Data;
+                QuickCommands = configFile.Data;
                 return true;
             }
             return false;

@@ -9,11 +9,11 @@ namespace SolviVia
 	/// </summary>
 	public class Manipulator : Protocol_PRO4_IDevice
 	{
-        private object cp;
+        private object _Lock;
 		public object Lock
 		{
-            get { return cp; }
-            private set { cp = value; }
+            get { return _Lock; }
+            private set { _Lock = value; }
 		}
 		public bool IsOpening
 		{
@@ -44,18 +44,18 @@ namespace SolviVia
 		/// The Address and Content of our Read and Write we're certain of, without having a device in
 		/// our hands. The response to our inquiries, at this time, we don't know how to interpret.		
 		/// </summary>
-        private CSR cq;
+        private CSR _csr;
 		private CSR csr
 		{
-            get { return cq; }
-            set { cq = value; }
+            get { return _csr; }
+            set { _csr = value; }
 		}
-        private UInt64 cr;
+        private UInt64 _consecutiveMissedResponseCount;
         [XmlIgnore]
         public UInt64 ConsecutiveMissedResponseCount
         {
-            get { return cr; }
-            set { cr = value; }
+            get { return _consecutiveMissedResponseCount; }
+            set { _consecutiveMissedResponseCount = value; }
         }
 
 		/// <summary>

@@ -629,7 +629,7 @@ namespace SolviVia
             }
         }
 
-        private int RequestHealtResponseTimeout = 50;
+        private int RequestHealthResponseTimeout = 50;
         private const int HEALTH_REQUEST_PERIOD = 50;
         public Protocol_PRO4_Packet NextPacketToSend
         {
@@ -638,18 +638,18 @@ namespace SolviVia
                 Protocol_PRO4_Packet command = null;
                 byte desiredResponse;
 
-                // mostly to allow healt reporting to lag a bit
+                // mostly to allow health reporting to lag a bit
                 // to offload some USB bandwidth during non
                 // init transfers.
-                if (RequestHealtResponseTimeout == 0)
+                if (RequestHealthResponseTimeout == 0)
                 {
                     desiredResponse = (byte)Protocol_PRO4_Packet.kRequest.REQ_FULL_ATTITUDE_DEPTH_HEALTH;
-                    RequestHealtResponseTimeout = HEALTH_REQUEST_PERIOD;
+                    RequestHealthResponseTimeout = HEALTH_REQUEST_PERIOD;
                 }
                 else
                 {
                     desiredResponse = (byte)Protocol_PRO4_Packet.kRequest.REQ_FULL_ATTITUDE_DEPTH_WATER_TEMP;
-                    RequestHealtResponseTimeout--;
+                    RequestHealthResponseTimeout--;
                 }
 
                 // The command is always null at this point, so this branch always runs.

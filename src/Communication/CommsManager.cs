@@ -91,12 +91,12 @@ namespace SolviVia.Communication
         }
 
         
-        private Protocol_PRO4_IDevice bp;
+        private Protocol_PRO4_IDevice currentDevice;
 
         private Protocol_PRO4_IDevice CurrentDevice
         {
-            get { return bp; }
-            set { bp = value; }
+            get { return currentDevice; }
+            set { currentDevice = value; }
         }
 
         void ActivePort_ReceivedData(object sender, CommPort.DataReceivedArgs dataArg)

@@ -155,7 +155,7 @@ namespace SolviVia.Communication
       {
       get
          {
-         int angle;
+         int word;
          // Layout: 0 id, 1 code, 2-5 heading, 6-7 zero, 8-9 depth, 10-11 zero, 12 checksum.
          byte[] buf = new byte[ Length ];
          buf[ 0 ] = Protocol_KCF_SmartTether_Command.SurfaceId;
@@ -180,12 +180,12 @@ namespace SolviVia.Communication
 
          // Depth is truncated toward zero and its low 16 bits are sent big-endian, so 12.7 becomes
          // 0x00 0x0C.
-         angle = (int)depth;
-         buf[ 8 ]  = (byte)( ( angle >> 8 ) & 0xff );
-         buf[ 9 ]  = (byte)( ( angle >> 0 ) & 0xff );
-         angle = (int)0;
-         buf[ 10 ] = (byte)( ( angle >> 8 ) & 0xff );
-         buf[ 11 ] = (byte)( ( angle >> 0 ) & 0xff );
+         word = (int)depth;
+         buf[ 8 ]  = (byte)( ( word >> 8 ) & 0xff );
+         buf[ 9 ]  = (byte)( ( word >> 0 ) & 0xff );
+         word = (int)0;
+         buf[ 10 ] = (byte)( ( word >> 8 ) & 0xff );
+         buf[ 11 ] = (byte)( ( word >> 0 ) & 0xff );
 
          CalcChecksum( buf );
          return buf;

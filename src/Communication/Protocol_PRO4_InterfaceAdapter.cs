@@ -31,7 +31,7 @@ namespace SolviVia.Communication
         /// </summary>
         private Queue<Byte> Output;
 
-        private UInt32 BytesRecieved;
+        private UInt32 BytesReceived;
 
         private Byte _MaxRxCount = 0;   // how many bytes we can receive back
 
@@ -87,16 +87,16 @@ namespace SolviVia.Communication
                 byte len = buf[0];
 
                 // For device type 16 without raw comms, the first byte is not passed on.
-                // BytesRecieved below still counts it.
+                // BytesReceived below still counts it.
                 this.Rx(buf.Skip(1).ToArray()); // starting at 1
             }
             else
                 this.Rx(buf);
 
 
-            BytesRecieved += (UInt32)(buf.Length);
+            BytesReceived += (UInt32)(buf.Length);
 
-            if (BytesRecieved >= ExpectedResponseLength)
+            if (BytesReceived >= ExpectedResponseLength)
                 return true;
             else
                 return false;
@@ -330,7 +330,7 @@ namespace SolviVia.Communication
 
             // Restarts the count so that HandleResponse_DeviceSpecific measures only the reply to
             // this request.
-            BytesRecieved = 0;
+            BytesReceived = 0;
 
             return packet;
         }

@@ -473,17 +473,17 @@ namespace SolviVia.Communication
         {
             get
             {
-                int psi;
+                int payload_start;
                 int payload_size;
 
                 if (IsExtendedLength)
                 {
-                    psi = (int)(this.IsResponse ? PROTOCOL_PRO4_EXTENDED_LENGTH_RESPONSE_DATA_PAYLOAD_START_INDEX : PROTOCOL_PRO4_EXTENDED_LENGTH_HEADER_SIZE);
+                    payload_start = (int)(this.IsResponse ? PROTOCOL_PRO4_EXTENDED_LENGTH_RESPONSE_DATA_PAYLOAD_START_INDEX : PROTOCOL_PRO4_EXTENDED_LENGTH_HEADER_SIZE);
                     payload_size = this.header.extended_length;
                 }
                 else
                 {
-                    psi = (int)(this.IsResponse ? PROTOCOL_PRO4_RESPONSE_DATA_PAYLOAD_START_INDEX : PROTOCOL_PRO4_REQUEST_DATA_PAYLOAD_START_INDEX);
+                    payload_start = (int)(this.IsResponse ? PROTOCOL_PRO4_RESPONSE_DATA_PAYLOAD_START_INDEX : PROTOCOL_PRO4_REQUEST_DATA_PAYLOAD_START_INDEX);
                     payload_size = this.header.length;
                 }
 
@@ -491,9 +491,9 @@ namespace SolviVia.Communication
                 // from offset 8 (from offset 11 in an extended frame). With a length of 0, Take(-1)
                 // yields an empty array. Take also stops at the buffer end instead of throwing.
                 if (this.IsResponse)
-                    return this.packetBuffer.Skip(psi).Take(payload_size - 1).ToArray();
+                    return this.packetBuffer.Skip(payload_start).Take(payload_size - 1).ToArray();
                 else
-                    return this.packetBuffer.Skip(psi).Take(payload_size).ToArray();
+                    return this.packetBuffer.Skip(payload_start).Take(payload_size).ToArray();
             }
         }
 
