@@ -167,11 +167,10 @@ namespace SolviVia
         public void PropagateCSR()
         {            
 
-            CSR csr_Full = csr;
-            int size = csr_Full.csr_buffer.Length;
+            int size = csr.csr_buffer.Length;
             // The copy is taken before UpdateCSR, so the fields below come from the received image
             // while UpdateCSR prepares the next command. The layout needs at least 12 bytes.
-            byte[] buffer_copy = csr_Full.CSR_GetDataCopy(0, (uint)size);
+            byte[] buffer_copy = csr.CSR_GetDataCopy(0, (uint)size);
             
             MemoryStream ms = new MemoryStream(buffer_copy, 0, buffer_copy.Length);                       
             BinaryReader br = new BinaryReader(ms);

@@ -429,7 +429,7 @@ namespace SolviVia
                 ms.Seek(4, SeekOrigin.Current); // RESERVED
 
                 // Attitude
-                navigation.Pressure = (UInt16)b.ReadUInt16();
+                navigation.Pressure = b.ReadUInt16();
                 navigation.Yaw = b.ReadInt16();
                 navigation.Pitch = b.ReadInt16();
                 navigation.Roll = b.ReadInt16();

@@ -165,7 +165,7 @@ namespace SolviVia.Communication
 		/// <returns>Unsigned short value</returns>
 		public ushort CSR_Get_UInt16(ref UInt32 addr)
 		{
-			UInt16 val = new UInt16();
+			UInt16 val;
 			lock (csr_buffer.SyncRoot)
 			{
 				val = BitConverter.ToUInt16(csr_buffer, (int)addr);

@@ -75,7 +75,7 @@ namespace SolviVia.Communication
                 if (deviceListIsLocked)
                     throw new InvalidOperationException("Devices can only be attached when comm loop is inactive");
 
-                device.Add((int)dev.NetworkID, dev);
+                device.Add(dev.NetworkID, dev);
             }
         }
         public void SwitchDeviceID(Protocol_PRO4_IDevice dev, int oldId)
@@ -86,7 +86,7 @@ namespace SolviVia.Communication
                     throw new InvalidOperationException("Devices ID's can only be altered when comm loop is inactive");
 
                 device.Remove(oldId);
-                device.Add((int)dev.NetworkID, dev);
+                device.Add(dev.NetworkID, dev);
             }
         }
 
@@ -224,7 +224,7 @@ namespace SolviVia.Communication
                 Protocol_PRO4_IDevice d;
                 try
                 {
-                    d = device[(int)e.packet.header.id];
+                    d = device[e.packet.header.id];
                 }
                 catch (KeyNotFoundException)
                 {

@@ -183,7 +183,7 @@ namespace SolviVia.Communication
          word = (int)depth;
          buf[ 8 ]  = (byte)( ( word >> 8 ) & 0xff );
          buf[ 9 ]  = (byte)( ( word >> 0 ) & 0xff );
-         word = (int)0;
+         word = 0;
          buf[ 10 ] = (byte)( ( word >> 8 ) & 0xff );
          buf[ 11 ] = (byte)( ( word >> 0 ) & 0xff );
 
