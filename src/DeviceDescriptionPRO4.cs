@@ -31,10 +31,8 @@ namespace SolviVia
 			{
 				// With the default eight revisions this is 32 + 4 + 8 * 32 = 292 bytes.
 				byte[] buf = new byte[BootloaderDeviceData.BootloaderDataSize + 4 + Revision.Length * REVISION_FIELD_LENGTH];
-				// Copies 32 bytes by reusing the revision field width, which works only while it
-				// equals BootloaderDataSize.
-				System.Array.Copy(DeviceData.buffer, 0, buf, 0, REVISION_FIELD_LENGTH);
-				int i = REVISION_FIELD_LENGTH;
+				System.Array.Copy(DeviceData.buffer, 0, buf, 0, BootloaderDeviceData.BootloaderDataSize);
+				int i = BootloaderDeviceData.BootloaderDataSize;
 				System.Array.Copy(BitConverter.GetBytes(DataStructVersionNumber), 0, buf, i, 4);
 				i += 4;
 				for (int r = 0; r < Revision.Length; r++)
@@ -54,8 +52,8 @@ namespace SolviVia
 				{
 					// Any exception from a short array is swallowed, leaving the remaining fields
 					// unchanged.
-					DeviceData.buffer = value.Take(REVISION_FIELD_LENGTH).ToArray();
-					var rest = value.Skip(REVISION_FIELD_LENGTH);
+					DeviceData.buffer = value.Take(BootloaderDeviceData.BootloaderDataSize).ToArray();
+					var rest = value.Skip(BootloaderDeviceData.BootloaderDataSize);
 					DataStructVersionNumber = BitConverter.ToUInt32(rest.ToArray(), 0);
 					rest = rest.Skip(4);
 					for (int r = 0; r < Revision.Length; ++r)
