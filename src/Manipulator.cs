@@ -123,17 +123,17 @@ namespace SolviVia
         {            
             // Byte 6 carries the motion code (3, 2 or 0); the other payload bytes never change.
             Manip_Payload[6] = 3;
-            return Protocol_PRO4_Packet.Build_Request(NetworkID, 0, 240, Manip_Payload);
+            return Protocol_PRO4_Packet.Build_Request(NetworkID, Protocol_PRO4_Packet.NO_RESPONSE, Protocol_PRO4_Packet.ADDR_CUSTOM_COMMAND, Manip_Payload);
         }
         private Protocol_PRO4_Packet BuildPacket_Close()
         {            
             Manip_Payload[6] = 2;
-            return Protocol_PRO4_Packet.Build_Request(NetworkID, 0, 240, Manip_Payload);
+            return Protocol_PRO4_Packet.Build_Request(NetworkID, Protocol_PRO4_Packet.NO_RESPONSE, Protocol_PRO4_Packet.ADDR_CUSTOM_COMMAND, Manip_Payload);
         }
         private Protocol_PRO4_Packet BuildPacket_Stationary()
         {            
             Manip_Payload[6] = 0;
-            return Protocol_PRO4_Packet.Build_Request(NetworkID, 0, 240, Manip_Payload);
+            return Protocol_PRO4_Packet.Build_Request(NetworkID, Protocol_PRO4_Packet.NO_RESPONSE, Protocol_PRO4_Packet.ADDR_CUSTOM_COMMAND, Manip_Payload);
         }
 
         public Protocol_PRO4_Packet NextPacketToSend
@@ -208,7 +208,7 @@ namespace SolviVia
 
         public Byte DeviceType
         {
-            get { return 2; }
+            get { return (byte)DeviceTypes.DEVICE_MANIPULATOR; }
         }
 
         public Byte NetworkID

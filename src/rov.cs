@@ -169,14 +169,14 @@ namespace SolviVia
         {
             get
             {
-                return (SaveParametersCode == 0x1234);
+                return (SaveParametersCode == Protocol_PRO4_Packet.CSR_SAVE_SETTINGS_PASSWORD);
             }
             set
             {
                 // Clearing the flag does not return to idle; it moves to pending until the device
                 // answers 0x4321.
                 if (value)
-                    SaveParametersCode = 0x1234;
+                    SaveParametersCode = Protocol_PRO4_Packet.CSR_SAVE_SETTINGS_PASSWORD;
                 else
                     SaveParametersCode = 0x1235;
             }
@@ -194,7 +194,7 @@ namespace SolviVia
         {
             get
             {
-                return (SaveParametersCode == 0x4321 || SaveParametersCode == 0x0000);
+                return (SaveParametersCode == Protocol_PRO4_Packet.CSR_SAVE_SETTINGS_COMPLETE || SaveParametersCode == 0x0000);
             }
         }
 
@@ -223,7 +223,7 @@ namespace SolviVia
             mainLights = new Lights();
 
             AccessoryCnt = 0;
-            AccessoryID = new uint[10];
+            AccessoryID = new uint[MAX_ACCESSORIES];
 
             health = new Health();
             adc_raw = new int[ADC_CHANNELS];
@@ -317,7 +317,7 @@ namespace SolviVia
             {
                 // Offset 0xEE matches the two bytes at the save-parameters address in the
                 // read-back, which PropagateCSR checks for the 0x4321 reply.
-                stream_offset = 0xEE;
+                stream_offset = (uint)SolviVia.Communication.CSR.CSR_ADDRESS.CSR_REQUEST_SAVE_PARAMETERS;
                 csr.CSR_SetData(ref stream_offset, (short)SaveParametersCode);
             }
         }
@@ -486,7 +486,7 @@ namespace SolviVia
                 UInt16 SaveParametersReqReply = b.ReadUInt16();
                 // Only the completion code is taken from the device; any other value leaves the
                 // host's pending or requested state alone.
-                if (SaveParametersReqReply == 0x4321)
+                if (SaveParametersReqReply == Protocol_PRO4_Packet.CSR_SAVE_SETTINGS_COMPLETE)
                 {
                     SaveParametersCode = SaveParametersReqReply;
                 }
@@ -532,7 +532,7 @@ namespace SolviVia
 
             // Unlike the other builders, this copies from the register address rather than from
             // zero.
-            return Protocol_PRO4_Packet.Build_Request(NetworkID, desiredResponse, address, csr.CSR_GetDataCopy(address, 240));
+            return Protocol_PRO4_Packet.Build_Request(NetworkID, desiredResponse, address, csr.CSR_GetDataCopy(address, Protocol_PRO4_Packet.TOP_OF_CSR));
             #endregion
 
         }
@@ -629,7 +629,7 @@ namespace SolviVia
             }
         }
 
-        private int RequestHealthResponseTimeout = 50;
+        private int RequestHealthResponseTimeout = HEALTH_REQUEST_PERIOD;
         private const int HEALTH_REQUEST_PERIOD = 50;
         public Protocol_PRO4_Packet NextPacketToSend
         {
@@ -662,18 +662,18 @@ namespace SolviVia
                         // made above.
                         if(GetSNMode)
                         {
-                            desiredResponse = 0x80;
+                            desiredResponse = Protocol_PRO4_Packet.RESPONSE_CSR_DUMP;
                             command = Protocol_PRO4_Packet.Build_Request_ConfigData(NetworkID);
                         }
                         else
                         {
-                            desiredResponse = 0x80;
+                            desiredResponse = Protocol_PRO4_Packet.RESPONSE_CSR_DUMP;
                             command = BuildNullReadCommand(desiredResponse);
                         }
                     }
                     else if (EngineRoomMode)
                     {
-                        desiredResponse = 0x80;
+                        desiredResponse = Protocol_PRO4_Packet.RESPONSE_CSR_DUMP;
                         if (SaveParameters)
                         {
                             command = BuildSaveParametersCommand(desiredResponse);

@@ -39,7 +39,7 @@ namespace SolviVia.Communication
 		public CSR()
 		{
 			// Default image is 240 bytes, and addresses are byte offsets into it.
-			csr_buffer = new byte[240];
+			csr_buffer = new byte[Protocol_PRO4_Packet.TOP_OF_CSR];
 		}
 
 		/// <summary>

@@ -82,7 +82,7 @@ namespace SolviVia.Communication
         public bool HandleResponse_DeviceSpecific(int responseTypeId, byte[] buf)
         {
             // multi-part relay sync complications
-            if (this.UsesRawComms == false && DeviceType == 16)
+            if (this.UsesRawComms == false && DeviceType == (byte)DeviceTypes.DEVICE_PROTOCOL_ADAPTER_MUX)
             {
                 byte len = buf[0];
 

@@ -209,16 +209,16 @@ namespace SolviVia.Communication
 
             packetBuffer[0] = header.sync_1 = SYNC_REQUEST_1;  // sync bytes
             packetBuffer[1] = header.sync_2 = SYNC_REQUEST_2;
-            packetBuffer[2] = header.id = id;
-            packetBuffer[3] = header.flags = flags;
-            packetBuffer[4] = header.address = address;
+            packetBuffer[PROTOCOL_PRO4_HEADER_ADDR_ID] = header.id = id;
+            packetBuffer[PROTOCOL_PRO4_HEADER_ADDR_FLAGS] = header.flags = flags;
+            packetBuffer[PROTOCOL_PRO4_HEADER_ADDR_ADDRESS] = header.address = address;
             // Header fields must be set in the struct before the header checksum is computed. The
             // payload checksum is computed last, while its own slot is still zero, so that slot
             // does not change the XOR.
-            packetBuffer[5] = header.length = (byte)length;
+            packetBuffer[PROTOCOL_PRO4_HEADER_ADDR_LENGTH] = header.length = (byte)length;
 
             // Calculate checksum in place over the header segment
-            packetBuffer[6] = this.CalcHeaderChecksum();
+            packetBuffer[PROTOCOL_PRO4_HEADER_ADDR_XSUM] = this.CalcHeaderChecksum();
 
             // Copy payload into master packet buffer
             if (payload != null)
@@ -258,13 +258,13 @@ namespace SolviVia.Communication
 
             packetBuffer[0] = header.sync_1 = SYNC_RESPONSE_1;  // sync bytes
             packetBuffer[1] = header.sync_2 = SYNC_RESPONSE_2;
-            packetBuffer[2] = header.id = id;
-            packetBuffer[3] = header.flags = flags;
-            packetBuffer[4] = header.address = address;
-            packetBuffer[5] = header.length = (byte)length;
+            packetBuffer[PROTOCOL_PRO4_HEADER_ADDR_ID] = header.id = id;
+            packetBuffer[PROTOCOL_PRO4_HEADER_ADDR_FLAGS] = header.flags = flags;
+            packetBuffer[PROTOCOL_PRO4_HEADER_ADDR_ADDRESS] = header.address = address;
+            packetBuffer[PROTOCOL_PRO4_HEADER_ADDR_LENGTH] = header.length = (byte)length;
 
             // Calculate checksum in place over the header segment
-            packetBuffer[6] = this.CalcHeaderChecksum();
+            packetBuffer[PROTOCOL_PRO4_HEADER_ADDR_XSUM] = this.CalcHeaderChecksum();
 
             // The device type is the first payload byte, so it is included in the payload
             // checksum.
@@ -324,11 +324,11 @@ namespace SolviVia.Communication
 
             this.header.sync_1 = headerBuffer[0];
             this.header.sync_2 = headerBuffer[1];
-            this.header.id = headerBuffer[2];
-            this.header.flags = headerBuffer[3];
-            this.header.address = headerBuffer[4];
-            this.header.length = headerBuffer[5];
-            this.header.checksum = headerBuffer[6];
+            this.header.id = headerBuffer[PROTOCOL_PRO4_HEADER_ADDR_ID];
+            this.header.flags = headerBuffer[PROTOCOL_PRO4_HEADER_ADDR_FLAGS];
+            this.header.address = headerBuffer[PROTOCOL_PRO4_HEADER_ADDR_ADDRESS];
+            this.header.length = headerBuffer[PROTOCOL_PRO4_HEADER_ADDR_LENGTH];
+            this.header.checksum = headerBuffer[PROTOCOL_PRO4_HEADER_ADDR_XSUM];
 
             if (IsExtendedLength)
             {
@@ -413,9 +413,9 @@ namespace SolviVia.Communication
             get
             {
                 if (IsExtendedLength)
-                    return this.packetBuffer[10];
+                    return this.packetBuffer[PROTOCOL_PRO4_EXTENDED_LENGTH_HEADER_SIZE];
                 else
-                    return this.packetBuffer[7];
+                    return this.packetBuffer[PROTOCOL_PRO4_HEADER_SIZE];
             }
         }
 
@@ -556,7 +556,7 @@ namespace SolviVia.Communication
             parse_state = Parser_State.UNSYNC;
             index = 0;
             // Sized for the extended header, which is the longest at 10 bytes.
-            packetHeaderBuf = new byte[10];
+            packetHeaderBuf = new byte[Protocol_PRO4_Packet.PROTOCOL_PRO4_EXTENDED_LENGTH_HEADER_SIZE];
         }
 
         public Protocol_PRO4_Parser()
