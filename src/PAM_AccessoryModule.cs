@@ -80,7 +80,7 @@ namespace SolviVia
 
         public Byte DeviceType
         {
-            get { return 16; }            
+            get { return (byte)DeviceTypes.DEVICE_PROTOCOL_ADAPTER_MUX; }            
         }
 
         private byte _NetworkID;

@@ -12,7 +12,7 @@ namespace SolviVia
         private double _deadband;
         private double _max_limit_set;
         private double _max_limit_actual;
-        private double _ramp_rate;
+        private double _slew_rate;
         #endregion
 
         #region Accessors
@@ -46,13 +46,10 @@ namespace SolviVia
             set { _max_limit_actual = value; }
         }
 
-        /// <summary>
-        /// Exposed as Slew_rate but backed by _ramp_rate, so both names refer to the same value.
-        /// </summary>
         public double Slew_rate
         {
-            get { return _ramp_rate; }
-            set { _ramp_rate = value; }
+            get { return _slew_rate; }
+            set { _slew_rate = value; }
         }
 
         private bool _invertThrusterRotation;
